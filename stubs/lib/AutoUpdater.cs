@@ -60,7 +60,7 @@ namespace AutoUpdaterDotNET
             var text = "发现新版本 " + version + "（当前 " + current + "），是否现在下载并安装？";
             if (LetUserSelectRemindLater)
             {
-                text += Environment.NewLine + "选「否」将在 " + RemindLaterAt + " " + RemindLaterTimeSpan + " 后再次提醒。";
+                text += Environment.NewLine + "选「否」将在 " + RemindLaterAt + " " + new[] { "分钟", "小时", "天" }[(int)RemindLaterTimeSpan] + "后再次提醒。";
             }
             var answer = MessageBox.Show(text, "升级更新", LetUserSelectRemindLater ? MessageBoxButtons.YesNoCancel : MessageBoxButtons.YesNo, MessageBoxIcon.Question);
             if (answer == DialogResult.Yes)
@@ -75,7 +75,7 @@ namespace AutoUpdaterDotNET
 
         private static void RemindLater(string appCast)
         {
-            var unit = RemindLaterTimeSpan == RemindLaterFormat.Minutes ? 60000L : RemindLaterTimeSpan == RemindLaterFormat.Hours ? 3600000L : 86400000L;
+            var unit = new[] { 60000L, 3600000L, 86400000L }[(int)RemindLaterTimeSpan];
             var timer = new System.Windows.Forms.Timer { Interval = (int)Math.Min(int.MaxValue, Math.Max(1, RemindLaterAt) * unit) };
             timer.Tick += (sender, e) =>
             {
