@@ -480,6 +480,13 @@ namespace Com.Welrivex.Ims.MainForm
             _chkConfirmMissingFields = AddCheckRow(layout, ref row, "生产必需字段缺失时提示人工确认（默认关闭，直接加入） (ImsConfirmMissingFields)");
             _lblRunMode = new Label { AutoSize = true, Margin = new Padding(3, 12, 3, 3), ForeColor = Color.DimGray };
             _lblDbInfo = new Label { AutoSize = true, Margin = new Padding(3, 3, 3, 3), ForeColor = Color.DimGray };
+            foreach (var label in new[] { _lblRunMode, _lblDbInfo })
+            {
+                layout.Controls.Add(label, 0, row);
+                layout.SetColumnSpan(label, 2);
+                AddAutoRow(layout);
+                row++;
+            }
 
             tabConfig.Controls.Add(layout);
             LoadSettingsToUi();
@@ -571,6 +578,7 @@ namespace Com.Welrivex.Ims.MainForm
 
         private void ReadUiToSettings()
         {
+            _settings.SysUpdateUrl = _txtSysUpdateUrl.Text.Trim();
             _settings.TokenUrl = _txtTokenUrl.Text.Trim();
             _settings.AppId = _txtAppId.Text.Trim();
             _settings.AppSecret = _txtAppSecret.Text.Trim();
