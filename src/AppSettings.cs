@@ -25,7 +25,7 @@ namespace Com.Welrivex.Ims
         // 运行模式，决定使用哪一组数据库连接串。
         public static string SysRunModel
         {
-            get { return ConfigurationManager.AppSettings["SysRunModel"] ?? string.Empty; }
+            get { return Read(Open().AppSettings.Settings, "SysRunModel"); }
         }
 
         // 连接串名后缀：ConnectString<名> / DataBaseType<名>。
@@ -34,32 +34,32 @@ namespace Com.Welrivex.Ims
             get { return SysRunModel; }
         }
 
+        // 每次都从文件读取（Mono 的 RefreshSection 不会重读文件），放弃界面上未保存的修改。
         public static AppSettings Load()
         {
-            // 重读文件，放弃界面上未保存的修改。
-            ConfigurationManager.RefreshSection("appSettings");
+            var settings = Open().AppSettings.Settings;
             return new AppSettings
             {
-                SysUpdateUrl = Read("SysUpdateUrl"),
-                TokenUrl = Read("ImsTokenUrl"),
-                AppId = Read("ImsAppId"),
-                AppSecret = Read("ImsAppSecret"),
-                ScheduleUrl = Read("ImsScheduleUrl"),
-                CompleteUrl = Read("ImsCompleteUrl"),
-                RequestTimeoutMs = ReadInt("ImsRequestTimeoutMs", 30000),
-                TokenRefreshAheadSeconds = ReadInt("ImsTokenRefreshAheadSeconds", 300),
-                PageSize = ReadInt("ImsPageSize", 50),
-                PollSeconds = ReadInt("ImsPollSeconds", 30),
-                TaskRetentionDays = ReadInt("ImsTaskRetentionDays", 30),
-                TaskCleanupHours = ReadInt("ImsTaskCleanupHours", 24),
-                AutoSubmit = Read("ImsAutoSubmit").ToLowerInvariant() != "false",
-                ConfirmMissingFields = Read("ImsConfirmMissingFields").ToLowerInvariant() == "true"
+                SysUpdateUrl = Read(settings, "SysUpdateUrl"),
+                TokenUrl = Read(settings, "ImsTokenUrl"),
+                AppId = Read(settings, "ImsAppId"),
+                AppSecret = Read(settings, "ImsAppSecret"),
+                ScheduleUrl = Read(settings, "ImsScheduleUrl"),
+                CompleteUrl = Read(settings, "ImsCompleteUrl"),
+                RequestTimeoutMs = ReadInt(settings, "ImsRequestTimeoutMs", 30000),
+                TokenRefreshAheadSeconds = ReadInt(settings, "ImsTokenRefreshAheadSeconds", 300),
+                PageSize = ReadInt(settings, "ImsPageSize", 50),
+                PollSeconds = ReadInt(settings, "ImsPollSeconds", 30),
+                TaskRetentionDays = ReadInt(settings, "ImsTaskRetentionDays", 30),
+                TaskCleanupHours = ReadInt(settings, "ImsTaskCleanupHours", 24),
+                AutoSubmit = Read(settings, "ImsAutoSubmit").ToLowerInvariant() != "false",
+                ConfirmMissingFields = Read(settings, "ImsConfirmMissingFields").ToLowerInvariant() == "true"
             };
         }
 
         public void Save()
         {
-            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            var config = Open();
             var values = new[]
             {
                 new[] { "SysUpdateUrl", SysUpdateUrl },
@@ -83,7 +83,6 @@ namespace Com.Welrivex.Ims
                 config.AppSettings.Settings.Add(pair[0], pair[1] ?? string.Empty);
             }
             config.Save(ConfigurationSaveMode.Modified);
-            ConfigurationManager.RefreshSection("appSettings");
         }
 
         public ImsClientOptions ToOptions()
@@ -100,15 +99,22 @@ namespace Com.Welrivex.Ims
             };
         }
 
-        private static string Read(string key)
+        // 程序自己的 .config 文件。
+        private static Configuration Open()
         {
-            return (ConfigurationManager.AppSettings[key] ?? string.Empty).Trim();
+            return ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
         }
 
-        private static int ReadInt(string key, int defaultValue)
+        private static string Read(KeyValueConfigurationCollection settings, string key)
+        {
+            var item = settings[key];
+            return item == null ? string.Empty : item.Value.Trim();
+        }
+
+        private static int ReadInt(KeyValueConfigurationCollection settings, string key, int defaultValue)
         {
             int value;
-            return int.TryParse(Read(key), out value) ? value : defaultValue;
+            return int.TryParse(Read(settings, key), out value) ? value : defaultValue;
         }
     }
 }

@@ -1,6 +1,6 @@
 // 替身（stand-in）：外部库 Com.Saas.commonUtil 的 SqlDb，包源里没有原库，只实现本程序调用的成员。
 // 按 appSettings 的 SysRunModel 选用连接串 ConnectString<名> 与数据库类型 DataBaseType<名>；
-// 连接串按原样读取（不加密），只支持 DataBaseType = MySql（MariaDB，经 MySqlConnector）。
+// 每次都从程序的 .config 文件读取；连接串按原样存放（不加密），只支持 DataBaseType = MySql（MariaDB，经 MySqlConnector）。
 using System;
 using System.Configuration;
 using System.Data;
@@ -24,9 +24,10 @@ namespace Com.Saas.commonUtil
 
         public static SqlDb Create()
         {
-            var name = ConfigurationManager.AppSettings["SysRunModel"];
-            var connection = ConfigurationManager.ConnectionStrings["ConnectString" + name];
-            var type = ConfigurationManager.ConnectionStrings["DataBaseType" + name];
+            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            var name = config.AppSettings.Settings["SysRunModel"]?.Value;
+            var connection = config.ConnectionStrings.ConnectionStrings["ConnectString" + name];
+            var type = config.ConnectionStrings.ConnectionStrings["DataBaseType" + name];
             if (connection == null || type == null)
             {
                 throw new ConfigurationErrorsException("缺少连接串 ConnectString" + name + " 或 DataBaseType" + name);
