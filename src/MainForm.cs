@@ -3260,6 +3260,8 @@ namespace Com.Welrivex.Ims.MainForm
                     row.DefaultCellStyle.BackColor = Color.LightYellow;
                 }
             }
+            // Mono 加行时会让首行勾选框进入编辑；取消它，免得换当前行时把编辑前的旧值写回。
+            _gridSchedule.CancelEdit();
             // Values are collapsed before the block map is built, and both happen while
             // _renderingSchedule is still set, so these cell writes fire no selection logic.
             CollapseMergedCellValues(pageRecords);
