@@ -337,13 +337,20 @@ namespace Com.Welrivex.Ims.MainForm.Tests
             {
                 d.Start();
                 d.Field<NumericUpDown>("_numPageSize").Value = 20;
+                d.Field<TextBox>("_txtSysUpdateUrl").Text = "http://127.0.0.1:5391/saved.xml";
                 d.Click("btnSaveConfig_Click");
                 d.Field<NumericUpDown>("_numPageSize").Value = 30;
+                d.Field<TextBox>("_txtSysUpdateUrl").Text = "http://127.0.0.1:1/changed.xml";
                 d.Field<TextBox>("_txtTokenUrl").Text = "http://127.0.0.1:1/changed";
                 d.Click("btnReloadConfig_Click");
                 Assert.Equal(20, d.Field<NumericUpDown>("_numPageSize").Value);
+                Assert.Equal("http://127.0.0.1:5391/saved.xml", d.Field<TextBox>("_txtSysUpdateUrl").Text);
                 Assert.Equal("http://127.0.0.1:5391/api/token", d.Field<TextBox>("_txtTokenUrl").Text);
                 Assert.Contains("已从 App.config 重新读取配置", d.Log);
+                Assert.Equal("运行模式：Test，数据库连接标识：Test", d.Field<Label>("_lblRunMode").Text);
+                Assert.StartsWith("数据库连接串：ConnectStringTest = 已配置；DataBaseTypeTest = 已配置", d.Field<Label>("_lblDbInfo").Text);
+                Assert.NotNull(d.Field<Label>("_lblRunMode").Parent);
+                Assert.NotNull(d.Field<Label>("_lblDbInfo").Parent);
             });
         }
 
