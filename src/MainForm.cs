@@ -1625,7 +1625,7 @@ namespace Com.Welrivex.Ims.MainForm
             var prompt = new StringBuilder();
             prompt.AppendLine("即将向上游 IMS 回传生产完成数量：");
             prompt.AppendLine();
-            prompt.AppendLine("  生产单：" + (task.ProductionOrderCode ?? task.ProductionOrderId));
+            prompt.AppendLine("  生产单：" + (string.IsNullOrEmpty(task.ProductionOrderCode) ? task.ProductionOrderId : task.ProductionOrderCode));
             prompt.AppendLine("  料单明细：" + task.PlanLineId);
             prompt.AppendLine("  指令版本：" + task.DetailVersion);
             prompt.AppendLine("  计划数量：" + task.PlanQty + " 片");
@@ -1741,7 +1741,7 @@ namespace Com.Welrivex.Ims.MainForm
                 return;
             }
             if (MessageBox.Show(this,
-                    "确定删除任务 " + (task.ProductionOrderCode ?? task.ProductionOrderId) + " / " + task.PlanLineId + " 吗？" + Environment.NewLine
+                    "确定删除任务 " + (string.IsNullOrEmpty(task.ProductionOrderCode) ? task.ProductionOrderId : task.ProductionOrderCode) + " / " + task.PlanLineId + " 吗？" + Environment.NewLine
                     + "生产系统会主动拉取任务，删除后生产系统将不再看到该任务。",
                     "删除任务", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
             {
