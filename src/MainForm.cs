@@ -1517,7 +1517,7 @@ namespace Com.Welrivex.Ims.MainForm
             var remark = reportQty < task.PlanQty
                 ? "生产系统完工回传，实际完成 " + reportQty + " / 计划 " + task.PlanQty + " 片"
                 : "生产系统完工回传";
-            Com.Welrivex.Ims.model.CompleteItem item = new Com.Welrivex.Ims.model.CompleteItem();
+            var item = new CompleteItem();
             item.ProductionOrderId = task.ProductionOrderId;
             item.PlanLineId = task.PlanLineId;
             item.DetailVersion = task.DetailVersion;
