@@ -2340,7 +2340,7 @@ namespace Com.Welrivex.Ims.MainForm
                 return;
             }
             // A checkbox cell that was never assigned holds null, which counts as unticked.
-            var newValue = Convert.ToBoolean(row.Cells[_colCheck.Index].Value ?? (object)false);
+            var newValue = Convert.ToBoolean(row.Cells[_colCheck.Index].Value ?? false);
             _scheduleChecked[record.Key] = newValue;
             _lblSelected.Text = "已勾选：" + CheckedCount() + " 条";
         }
@@ -2474,8 +2474,7 @@ namespace Com.Welrivex.Ims.MainForm
                 }
                 catch (Exception ex)
                 {
-                    var failBefore = ex;
-                    Ui(() => Log("读取已加入的生产任务失败：" + failBefore.Message));
+                    Ui(() => Log("读取已加入的生产任务失败：" + ex.Message));
                 }
                 Func<ImsTaskEntity, bool> alreadyAdded = entity =>
                 {
@@ -2500,8 +2499,7 @@ namespace Com.Welrivex.Ims.MainForm
                 }
                 catch (Exception ex)
                 {
-                    var failAfter = ex;
-                    Ui(() => Log("刷新已加入任务失败：" + failAfter.Message));
+                    Ui(() => Log("刷新已加入任务失败：" + ex.Message));
                 }
                 // 新写成功的那部分 = 新查出来比旧查出来多出来的加入任务条数
                 var inserted = after != null
