@@ -1400,7 +1400,7 @@ namespace Com.Welrivex.Ims.MainForm
                 Ui(() => ApplyPlanData(tasks));
             }
 
-            var anyFail = false;
+            var needReload = false;
             foreach (var task in tasks)
             {
                 if (task.SubmitState == 1 || task.PlanQty <= 0)
@@ -1477,19 +1477,19 @@ namespace Com.Welrivex.Ims.MainForm
                     _overQtyLogged.Remove(task.Id);
                     // This is set on success as well, so the plan is reloaded after any submission
                     // attempt, not only after failures.
-                    anyFail = true;   // 结束后重读 + 重绘
+                    needReload = true;   // 结束后重读 + 重绘
                 }
                 else
                 {
                     _submitFailedCounts[task.Id] = fails + 1;
-                    anyFail = true;
+                    needReload = true;
                     if (fails + 1 >= MaxAutoSubmitAttempts)
                     {
                         Log("任务 " + task.PlanLineId + " 连续回传失败 " + (fails + 1) + " 次，已暂停自动回传，请人工处理后手动提交。");
                     }
                 }
             }
-            if (anyFail)
+            if (needReload)
             {
                 LoadPlanData();
             }
